@@ -843,6 +843,8 @@ namespace Brarovo.Front.Api.Galvoto
         {
             disposed = true;
             subscription.Dispose();
+            driver.Dispose();
+            storage.Dispose();
         }
 
         private void UpdateCurrentPmsData(IOrder order, IViewManager viewManager)
