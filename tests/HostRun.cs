@@ -54,8 +54,15 @@ namespace Galvoto.Tests
 		public void Start()
 		{
 			Front.Start();
-			for (var wait = 0; wait < 100 && !DeviceOutput.Contains("args [3]"); wait++)
+			WaitForDevice("args [3]");
+		}
+
+		/// <summary>Waits up to five seconds for the device to print the text.</summary>
+		public bool WaitForDevice(string text)
+		{
+			for (var wait = 0; wait < 100 && !DeviceOutput.Contains(text); wait++)
 				Thread.Sleep(50);
+			return DeviceOutput.Contains(text);
 		}
 
 		/// <summary>Runs the typed commands (and dialog answers) as FrontHost does and returns what it printed.</summary>

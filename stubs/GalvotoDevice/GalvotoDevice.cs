@@ -27,7 +27,7 @@ namespace GalvotoDevice
 		private readonly object gate = new object();
 		private readonly TextWriter output;
 		private readonly List<KeyValuePair<string, string>> guests;
-		private readonly HashSet<string> printedChecks = new HashSet<string>();
+		private readonly Dictionary<string, int> printedChecks = new Dictionary<string, int>();
 		private TcpListener listener;
 
 		public Device(string guestsFile, TextWriter output)
@@ -90,7 +90,10 @@ namespace GalvotoDevice
 					{
 						var packet = ReadPacket(stream, pending);
 						if (packet == null)
+						{
+							output.WriteLine("<< connection closed");
 							return;
+						}
 						string answer;
 						if (packet.StartsWith("File" + Fs, StringComparison.Ordinal))
 						{
@@ -254,10 +257,11 @@ namespace GalvotoDevice
 				return Error(0x13, $"Receipt total {Money(total)}: items {Money(itemsSum)}, payments {Money(paid)}");
 
 			// the same check again is a copy: printed, not counted
-			var isCopy = !printedChecks.Add(string.Join("|", args));
+			int receipt;
+			var isCopy = printedChecks.TryGetValue(string.Join("|", args), out receipt);
 			if (!isCopy)
-				Receipts++;
-			output.WriteLine("== {0} RECEIPT {1}, check {2}, table {3}", isCopy ? "COPY OF" : total < 0 ? "STORNO" : "FISCAL", Receipts, args[4], args[3]);
+				printedChecks.Add(string.Join("|", args), receipt = ++Receipts);
+			output.WriteLine("== {0} RECEIPT {1}, check {2}, table {3}", isCopy ? "COPY OF" : total < 0 ? "STORNO" : "FISCAL", receipt, args[4], args[3]);
 			foreach (var page in pages)
 			{
 				if (page.Item1 == NonFiscalPageType)
@@ -269,7 +273,7 @@ namespace GalvotoDevice
 				foreach (var item in page.Item2.Select(line => line.Split('|')))
 					output.WriteLine("   " + FiscalLine(item));
 			}
-			output.WriteLine("== END OF RECEIPT {0}", Receipts);
+			output.WriteLine("== END OF RECEIPT {0}", receipt);
 			if (isCopy)
 				return Ok();
 
