@@ -79,6 +79,7 @@ namespace Galvoto.Tests
 		public void Dispose()
 		{
 			Device.Stop();
+			Directory.Delete(Folder, true);
 		}
 	}
 }
