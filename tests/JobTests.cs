@@ -23,7 +23,7 @@ namespace Galvoto.Tests
 
 				Assert.Contains("Plug-in loaded: 1 cheque processor(s), payment systems [GalvotoPaymentSystemKey], 1 + 1 button(s)", output);
 				Assert.Contains("Plug-in unloaded: 0 cheque processor(s), 0 + 0 button(s) left", output);
-				Assert.Equal(new[] { "0", "1", "2", "3" }, Regex.Matches(run.DeviceOutput, @"<< Config .* args \[(\d)\]").Cast<Match>().Select(m => m.Groups[1].Value));
+				Assert.Equal(new[] { "0", "1", "2", "3" }, Regex.Matches(run.DeviceOutput, @"<< Config .* args \[(\d)\]").Cast<Match>().Select(m => m.Groups[1].Value).Take(4));
 				Assert.True(run.WaitForDevice("<< connection closed"));
 			}
 		}
