@@ -257,21 +257,19 @@ namespace GalvotoDevice
 				return Error(0x13, $"Receipt total {Money(total)}: items {Money(itemsSum)}, payments {Money(paid)}");
 
 			// the same check again is a copy: printed, not counted
+			var key = string.Join("|", args);
 			int receipt;
-			var isCopy = printedChecks.TryGetValue(string.Join("|", args), out receipt);
+			var isCopy = printedChecks.TryGetValue(key, out receipt);
 			if (!isCopy)
-				printedChecks.Add(string.Join("|", args), receipt = ++Receipts);
+				printedChecks.Add(key, receipt = ++Receipts);
 			output.WriteLine("== {0} RECEIPT {1}, check {2}, table {3}", isCopy ? "COPY OF" : total < 0 ? "STORNO" : "FISCAL", receipt, args[4], args[3]);
 			foreach (var page in pages)
 			{
 				if (page.Item1 == NonFiscalPageType)
-				{
-					PrintLines(page.Item2);
-					output.WriteLine("   ---- cut ----");
-					continue;
-				}
-				foreach (var item in page.Item2.Select(line => line.Split('|')))
-					output.WriteLine("   " + FiscalLine(item));
+					PrintPage(page.Item2);
+				else
+					foreach (var item in page.Item2.Select(line => line.Split('|')))
+						output.WriteLine("   " + FiscalLine(item));
 			}
 			output.WriteLine("== END OF RECEIPT {0}", receipt);
 			if (isCopy)
@@ -325,16 +323,14 @@ namespace GalvotoDevice
 		{
 			output.WriteLine("== " + title);
 			foreach (var page in Pages(data))
-			{
-				PrintLines(page.Item2);
-				output.WriteLine("   ---- cut ----");
-			}
+				PrintPage(page.Item2);
 		}
 
-		private void PrintLines(IEnumerable<string> lines)
+		private void PrintPage(IEnumerable<string> lines)
 		{
 			foreach (var line in lines)
 				output.WriteLine("   " + line);
+			output.WriteLine("   ---- cut ----");
 		}
 
 		private void PrintTotals(string title)
