@@ -364,7 +364,7 @@ namespace Brarovo.Front.Api.Galvoto
 					// second new type then gets 5; an empty list starts at 1. A new entry sends to
 					// PMS, prints one copy and sends the non-fiscal page.
 					var newPaymentTypeInfo = new PaymentTypeInfo(paymentTypeEntity.Id, paymentTypeEntity.Name, newNumber, true, 1, true)
-						{ OrderTypes = defaultOrderTypes };
+						{ OrderTypes = defaultOrderTypes.Select(x => new OrderType(x.OrderTypeId, x.Name, x.SendToFiscal)).ToList() };
 					paymentTypeInfos.Add(newPaymentTypeInfo);
 				}
 			});

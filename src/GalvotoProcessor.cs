@@ -1505,7 +1505,7 @@ namespace Brarovo.Front.Api.Galvoto
                     taxInfo = GetTaxInfo(sale);
                     var taxInfoIndex = taxInfo.Index;
                     taxMask = (byte) (0x80 >> taxInfoIndex);
-                    taxesMask = taxMask;
+                    taxesMask |= taxMask;
                 }
 
                 if (articleNumber >= 0)

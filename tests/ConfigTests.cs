@@ -41,6 +41,8 @@ namespace Galvoto.Tests
 				Assert.Equal("fiscal-printer", config.Host);
 				Assert.Equal(new[] { "Cash:3:1", "Card:4:1", "Room charge:5:1" }, config.PaymentTypeInfos.Select(p => $"{p.BraratroName}:{p.Number}:{p.NumberOfCopies}"));
 				Assert.All(config.PaymentTypeInfos, p => Assert.Equal(3, p.OrderTypes.Count));
+				config.PaymentTypeInfos[1].OrderTypes[0].SendToFiscal = false;
+				Assert.True(config.PaymentTypeInfos[2].OrderTypes[0].SendToFiscal);
 				Assert.Equal(new[] { "10:2:T:True", "20:3:I:True", "0:0:I:False" }, config.TaxCategories.Select(t => $"{t.TaxRate}:{t.Index}:{t.TaxType}:{t.IsTaxable}"));
 				Assert.Equal(Guid.Empty, config.TaxCategories.Last().BraratroTaxCategoryId);
 			}

@@ -65,6 +65,7 @@ namespace Galvoto.Tests
 				Assert.Equal(0, driver.CashIn(new FiscalGalvotoPacket(), 12.5m).ResultCode);
 				Assert.Equal(0, driver.OpenCashDrawer(new FiscalGalvotoPacket()).ResultCode);
 				Assert.Equal(0, driver.DisplayText(new FiscalGalvotoPacket(), 1, "Hello").ResultCode);
+				Assert.Contains("display: Hello", run.DeviceOutput);
 
 				var session = driver.GetSessionInfo(new FiscalGalvotoPacket());
 				Assert.Equal(SessionStatusType.Opened, session.SessionStatus);

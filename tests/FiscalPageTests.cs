@@ -46,8 +46,8 @@ namespace Galvoto.Tests
 				run.Front.Stop();
 
 				var lines = run.DeviceOutput.Replace("\r", "").Split('\n').Select(line => line.Trim()).ToList();
-				var discount = lines.IndexOf("discount -10% = -1.01");
-				Assert.Equal(new[] { "subtotal", "discount -10% = -1.01", "subtotal" }, lines.GetRange(discount - 1, 3));
+				var discount = lines.IndexOf("discount -10% = -1.01  (tax C0)");
+				Assert.Equal(new[] { "subtotal", "discount -10% = -1.01  (tax C0)", "subtotal" }, lines.GetRange(discount - 1, 3));
 				Assert.Contains("paid Cash 9.09", lines);
 			}
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -198,6 +199,8 @@ namespace Galvoto.Tests
 					Assert.Null(storage.TryGet(old));
 					Assert.NotNull(storage.TryGet(Order1));
 				}
+				File.WriteAllText(Path.Combine(run.Folder, "Brarovo.Front.Api.Galvoto", "Store.sdf"), "not a database, only text");
+				Assert.Throws<NotSupportedException>(() => new DataStorage());
 			}
 		}
 	}

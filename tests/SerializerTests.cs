@@ -33,7 +33,7 @@ namespace Galvoto.Tests
 			};
 
 			Assert.Equal(
-				"1\u001CFISC\u001CCheck\u001C2\u001COlga\u001C\u001C0F\u001C0\u001C03\u001C00\u001C0\u001C0\u001C1\u001C0\u001C1\u001C\u001C" +
+				"1\u001CFISC\u001CCheck\u001C2\u001C\u001COlga\u001C0F\u001C0\u001C03\u001C00\u001C0\u001C0\u001C1\u001C0\u001C1\u001C\u001C" +
 				"00|00|9.00|4|0012|12/18/26 12:05:00|0|0||1\u001C" +
 				"3|0|42\nOrder 1\n\f1|1|42\nM|101|Soup|||2.000|9.00|80|0||0|\n=\n$|1|||9.00\n\f\u0004",
 				GalvotoSerializer.Serialize(request));
@@ -56,7 +56,7 @@ namespace Galvoto.Tests
 			AssertFails(GalvotoDriverError.IncorrectResponse, () => GalvotoSerializer.Deserialize<DefaultGalvotoResponse>("0x\u001C\u0004"));
 			AssertFails(GalvotoDriverError.ValueOutOfRange, () => GalvotoSerializer.Serialize(new FiscalGalvotoPacket { TerminalNumber = 1234567890 }));
 			AssertFails(GalvotoDriverError.PrecisionNotSupported, () => GalvotoSerializer.Serialize(new PaymentData { Sum = 1.234m }));
-			Assert.StartsWith("0\u001CFISC\u001C\u001C0\u001C0123456789abcdef\u001C", GalvotoSerializer.Serialize(new FiscalGalvotoPacket { OperatorSurname = "0123456789abcdefXYZ" }));
+			Assert.StartsWith("0\u001CFISC\u001C\u001C0\u001C0123456789abcdef\u001C", GalvotoSerializer.Serialize(new FiscalGalvotoPacket { OperatorFirstName = "0123456789abcdefXYZ" }));
 
 			var excess = "00\u001C\u001Cmore\u0004";
 			try

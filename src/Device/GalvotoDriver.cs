@@ -278,7 +278,8 @@ namespace Brarovo.Front.Api.Galvoto.Device
             Log.InfoFormat("DisplayText() linesFlag={0}, text={1}", (object) linesFlag, (object) text);
             request.Args = (IGalvotoPacket) new DisplayTextArgs()
             {
-                LinesFlag = linesFlag
+                LinesFlag = linesFlag,
+                Text = text
             };
             return this.WaitAndExecuteOperation<FiscalGalvotoPacket, DefaultGalvotoResponse>(request);
         }

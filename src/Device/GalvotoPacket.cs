@@ -38,12 +38,12 @@ namespace Brarovo.Front.Api.Galvoto.Device
 
         [GalvotoField(InternalName = "HDR_TREMP_FNAME", Index = 4, MaxLength = 16)]
 #pragma warning disable 0649
-        public string OperatorSurname;
+        public string OperatorFirstName;
 #pragma warning restore 0649
 
         [GalvotoField(InternalName = "HDR_TREMP_LNAME", Index = 5, MaxLength = 16)]
 #pragma warning disable 0649
-        public string OperatorFirstName;
+        public string OperatorSurname;
 #pragma warning restore 0649
 
         [GalvotoField(InternalName = "HDR_EMPLOPT", Index = 6, IsHex = true)]

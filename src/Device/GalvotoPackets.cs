@@ -268,10 +268,11 @@ namespace Brarovo.Front.Api.Galvoto.Device
     [GalvotoPacket(Command = "No Sale")]
     public sealed class OpenCashDrawerArgs : IGalvotoPacket {}
 
-    [GalvotoPacket(Command = "Display")]
+    [GalvotoPacket(Command = "Display", FieldDelimiter = '|')]
     public sealed class DisplayTextArgs : IGalvotoPacket
     {
         [GalvotoField(Index = 0)] public int LinesFlag;
+        [GalvotoField(Index = 1)] public string Text;
     }
 
     [GalvotoPacket(Command = "Config")]

@@ -83,9 +83,9 @@ namespace Brarovo.Front.Api.Galvoto.Storage
                     // different version of database
                     catch (SqlCeInvalidDatabaseFormatException)
                     {
-                        using (var engine = new SqlCeEngine())
+                        using (var engine = new SqlCeEngine(dataContext.Connection.ConnectionString))
                         {
-                            engine.Upgrade(dataContext.Connection.ConnectionString);
+                            engine.Upgrade();
                         }
                     }
                 }

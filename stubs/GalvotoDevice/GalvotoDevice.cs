@@ -150,7 +150,7 @@ namespace GalvotoDevice
 			var userEntry = fields[15];
 			var args = fields[16].Split('|');
 			var data = string.Join(Fs.ToString(), fields.Skip(17));
-			output.WriteLine("<< {0} (operator {1}, POS {2}) args [{3}]{4}", command, fields[4], fields[14], fields[16].Replace("|", ", "),
+			output.WriteLine("<< {0} (operator {1}, POS {2}) args [{3}]{4}", command, (fields[4] + " " + fields[5]).Trim(), fields[14], fields[16].Replace("|", ", "),
 				userEntry.Length > 0 ? " user entry " + userEntry : "");
 
 			lock (gate)
@@ -198,6 +198,7 @@ namespace GalvotoDevice
 						Journal("cash drawer opened");
 						return Ok();
 					case "Display":
+						output.WriteLine("   display: {0}", args.Length > 1 ? args[1] : "");
 						return Ok();
 					default:
 						return Error(0x01, $"Unknown command {command}");
@@ -294,7 +295,7 @@ namespace GalvotoDevice
 					return $"{string.Concat(item[2], item[3], item[4])}  {item[5]} = {item[6]}  (article {item[1]}, tax {item[7]})";
 				case "D":
 				case "S":
-					return $"{(item[0] == "D" ? "discount" : "increase")} {item[2]} = {item[6]}";
+					return $"{(item[0] == "D" ? "discount" : "increase")} {item[2]} = {item[6]}  (tax {item[7]})";
 				case "=":
 					return "subtotal";
 				case "%":

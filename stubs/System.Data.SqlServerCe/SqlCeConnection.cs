@@ -153,8 +153,10 @@ namespace System.Data.SqlServerCe
 			SqliteConnection.CreateFile(SqlCeConnection.GetDataSource(connectionString));
 		}
 
-		public void Upgrade(string destinationConnectionString)
+		public void Upgrade()
 		{
+			if (connectionString == null)
+				throw new InvalidOperationException("The engine has no connection string naming the database to upgrade.");
 			throw new NotSupportedException("This SQL Server Compact stand-in keeps its data in SQLite and cannot convert a SQL Server Compact file.");
 		}
 
