@@ -53,6 +53,7 @@ namespace Brarovo.Front.Api.Galvoto
 			catch (Exception e)
 			{
 				Log.Error($"Galvoto ChequeTaskProcessor not registered: {e.Message}");
+				Dispose();
 				throw;
 			}
 
@@ -65,6 +66,7 @@ namespace Brarovo.Front.Api.Galvoto
 			catch (PaymentSystemRegistrationException e)
 			{
 				Log.Error($"Galvoto Payment system not registered: {e.Message}");
+				Dispose();
 				throw;
 			}
 

@@ -81,7 +81,7 @@ namespace Brarovo.Front.Api.Galvoto
                 Log.InfoFormat("Encoding {0} set", GalvotoConfig.Instance.Encoding);
             else
             {
-                driver.SetEncoding(Encoding.Default.EncodingName);
+                driver.SetEncoding(Encoding.Default.CodePage.ToString(CultureInfo.InvariantCulture));
                 Log.InfoFormat("Default Encoding {0} set", Encoding.Default.CodePage.ToString(CultureInfo.InvariantCulture));
             }
 
@@ -635,11 +635,14 @@ namespace Brarovo.Front.Api.Galvoto
                 return;
             }
 
-            ConnectIfNeeded(msg => { throw new DeviceException(msg); });
+            lock (gate)
+            {
+                ConnectIfNeeded(msg => { throw new DeviceException(msg); });
 
-            driver.ZReport(CreateFiscalRequestPacket());
+                driver.ZReport(CreateFiscalRequestPacket());
 
-            CheckLastError(msg => { throw new DeviceException(msg); });
+                CheckLastError(msg => { throw new DeviceException(msg); });
+            }
         }
 
         /// <summary>
@@ -655,11 +658,14 @@ namespace Brarovo.Front.Api.Galvoto
                 return;
             }
 
-            ConnectIfNeeded(msg => { throw new DeviceException(msg); });
+            lock (gate)
+            {
+                ConnectIfNeeded(msg => { throw new DeviceException(msg); });
 
-            driver.XReport(CreateFiscalRequestPacket());
+                driver.XReport(CreateFiscalRequestPacket());
 
-            CheckLastError(msg => { throw new DeviceException(msg); });
+                CheckLastError(msg => { throw new DeviceException(msg); });
+            }
         }
 
         /// <summary>
@@ -677,11 +683,14 @@ namespace Brarovo.Front.Api.Galvoto
                 return;
             }
 
-            ConnectIfNeeded(msg => { throw new DeviceException(msg); });
+            lock (gate)
+            {
+                ConnectIfNeeded(msg => { throw new DeviceException(msg); });
 
-            driver.CashIn(CreateFiscalRequestPacket(), sum);
+                driver.CashIn(CreateFiscalRequestPacket(), sum);
 
-            CheckLastError(msg => { throw new DeviceException(msg); });
+                CheckLastError(msg => { throw new DeviceException(msg); });
+            }
         }
 
         /// <summary>
@@ -700,11 +709,14 @@ namespace Brarovo.Front.Api.Galvoto
                 return;
             }
 
-            ConnectIfNeeded(msg => { throw new DeviceException(msg); });
+            lock (gate)
+            {
+                ConnectIfNeeded(msg => { throw new DeviceException(msg); });
 
-            driver.CashOut(CreateFiscalRequestPacket(), sumToPayOut);
+                driver.CashOut(CreateFiscalRequestPacket(), sumToPayOut);
 
-            CheckLastError(msg => { throw new DeviceException(msg); });
+                CheckLastError(msg => { throw new DeviceException(msg); });
+            }
         }
 
         /// <summary>

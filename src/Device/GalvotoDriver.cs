@@ -110,12 +110,14 @@ namespace Brarovo.Front.Api.Galvoto.Device
                 return false;
             }
 
+            this.client?.Close();
             this.client = new TcpClient();
             IAsyncResult asyncResult = this.client.BeginConnect(this.address, this.port, ConnectCallback, this.client);
             asyncResult.AsyncWaitHandle.WaitOne(ConnectTimeout, false);
             if (!asyncResult.IsCompleted || !this.client.Connected)
             {
                 Log.Error("Failed to connect to host");
+                this.client.Close();
                 HandleDriverResult(GalvotoDriverError.ConnectionError, GalvotoLocalResources.GalvotoConnectionError);
                 return false;
             }
