@@ -139,10 +139,6 @@ namespace System.Data.SqlServerCe
 	{
 		private readonly string connectionString;
 
-		public SqlCeEngine()
-		{
-		}
-
 		public SqlCeEngine(string connectionString)
 		{
 			this.connectionString = connectionString;
