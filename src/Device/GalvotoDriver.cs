@@ -74,21 +74,21 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public GalvotoDriver()
         {
-            this.OperationTimeoutInMs = 30000;
+            this.OperationTimeoutInMs = DefaultOperationTimeoutInMs;
         }
 
         private static void ConnectCallback(IAsyncResult ar)
         {
-            TcpClient state = (TcpClient) ar.AsyncState;
+            TcpClient client = (TcpClient) ar.AsyncState;
             try
             {
-                state.EndConnect(ar);
+                client.EndConnect(ar);
             }
             catch (Exception ex)
             {
                 if (!ExceptionHelper.IsNetworkException(ex))
                     throw;
-                Log.ErrorFormat("Failed to connect: {0}", (object) ex.Message);
+                Log.ErrorFormat("Failed to connect: {0}", ex.Message);
             }
         }
 
@@ -99,14 +99,14 @@ namespace Brarovo.Front.Api.Galvoto.Device
             try
             {
                 IPAddress[] hostAddresses = Dns.GetHostAddresses(this.address);
-                this.IsLocalConnection = ((IEnumerable<IPAddress>) hostAddresses).Any<IPAddress>(new Func<IPAddress, bool>(IPAddress.IsLoopback));
+                this.IsLocalConnection = hostAddresses.Any(IPAddress.IsLoopback);
             }
             catch (Exception ex)
             {
                 if (!(ex is SocketException) && !(ex is ArgumentException))
                     throw;
-                Log.ErrorFormat("Failed to resolve \"{0}\" with messsage: {1}", (object) this.address, (object) ex.Message);
-                HandleDriverResult(GalvotoDriverError.ConnectionError, string.Format(GalvotoLocalResources.ResolvingAddressError, (object)this.address, (object) ex.Message));
+                Log.ErrorFormat("Failed to resolve \"{0}\" with messsage: {1}", this.address, ex.Message);
+                HandleDriverResult(GalvotoDriverError.ConnectionError, string.Format(GalvotoLocalResources.ResolvingAddressError, this.address, ex.Message));
                 return false;
             }
 
@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
                 throw;
             }
             this.needReconnect = false;
-            this.HandleOperationResult((IGalvotoPacket) null);
+            this.HandleOperationResult(null);
             return true;
         }
 
@@ -162,7 +162,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
             try
             {
                 this.client.Close();
-                this.client = (TcpClient) null;
+                this.client = null;
             }
             catch (Exception ex)
             {
@@ -180,7 +180,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public void Connect(string hostAddress, int hostPort)
         {
-            Log.InfoFormat("Connect() host: {0}, port: {1}", (object)hostAddress, (object)hostPort);
+            Log.InfoFormat("Connect() host: {0}, port: {1}", hostAddress, hostPort);
             if (this.Connected)
                 return;
             this.address = hostAddress;
@@ -199,18 +199,18 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public void SetEncoding(string codePage)
         {
-            Log.InfoFormat("SetEncoding() codepage={0}", (object)codePage);
+            Log.InfoFormat("SetEncoding() codepage={0}", codePage);
             try
             {
-                int num;
-                this.encoding = int.TryParse(codePage, out num) ? Encoding.GetEncoding(num) : Encoding.GetEncoding(codePage);
-                this.HandleOperationResult((IGalvotoPacket) null);
+                int codePageNumber;
+                this.encoding = int.TryParse(codePage, out codePageNumber) ? Encoding.GetEncoding(codePageNumber) : Encoding.GetEncoding(codePage);
+                this.HandleOperationResult(null);
             }
             catch (Exception ex)
             {
                 if (ex is ArgumentException || ex is NotSupportedException)
                 {
-                    this.HandleDriverResult(GalvotoDriverError.CodePageNotSupported, string.Format(GalvotoLocalResources.CodePageNotSupported, (object)codePage));
+                    this.HandleDriverResult(GalvotoDriverError.CodePageNotSupported, string.Format(GalvotoLocalResources.CodePageNotSupported, codePage));
                     return;
                 }
                 throw;
@@ -221,21 +221,21 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public DefaultGalvotoResponse XReport(FiscalGalvotoPacket request)
         {
             Log.Info("XReport()");
-            request.Args = (IGalvotoPacket) new XReportArgs();
-            return this.WaitAndExecuteOperation<FiscalGalvotoPacket, DefaultGalvotoResponse>(request, new TimeSpan?(XReportOperationTimeout));
+            request.Args = new XReportArgs();
+            return this.WaitAndExecuteOperation<FiscalGalvotoPacket, DefaultGalvotoResponse>(request, XReportOperationTimeout);
         }
 
        
         public DefaultGalvotoResponse ZReport(FiscalGalvotoPacket request)
         {
             Log.Info("ZReport()");
-            request.Args = (IGalvotoPacket) new ZReportArgs();
+            request.Args = new ZReportArgs();
             try
             {
-                DefaultGalvotoResponse galvotoPacket = this.WaitAndExecuteOperation<FiscalGalvotoPacket, DefaultGalvotoResponse>(request, new TimeSpan?(ZReportOperationTimeout));
-                Log.InfoFormat("ZReport() - resultcode: {0}", (object)galvotoPacket?.ResultCode);
-                this.needToConfirmZReport = galvotoPacket != null && galvotoPacket.ResultCode == 0x99;
-                return galvotoPacket;
+                DefaultGalvotoResponse response = this.WaitAndExecuteOperation<FiscalGalvotoPacket, DefaultGalvotoResponse>(request, ZReportOperationTimeout);
+                Log.InfoFormat("ZReport() - resultcode: {0}", response?.ResultCode);
+                this.needToConfirmZReport = response != null && response.ResultCode == 0x99;
+                return response;
             }
             catch (DeviceException)
             {
@@ -247,8 +247,8 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public DefaultGalvotoResponse CashIn(FiscalGalvotoPacket request, decimal sum)
         {
-            Log.InfoFormat("CashIn() sum: {0}", (object)sum);
-            request.Args = (IGalvotoPacket) new CashInArgs()
+            Log.InfoFormat("CashIn() sum: {0}", sum);
+            request.Args = new CashInArgs()
             {
                 Sum = sum
             };
@@ -258,8 +258,8 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public DefaultGalvotoResponse CashOut(FiscalGalvotoPacket request, decimal sum)
         {
-            Log.InfoFormat("CashOut() sum: {0}", (object)sum);
-            request.Args = (IGalvotoPacket) new CashOutArgs()
+            Log.InfoFormat("CashOut() sum: {0}", sum);
+            request.Args = new CashOutArgs()
             {
                 Sum = sum
             };
@@ -270,15 +270,15 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public DefaultGalvotoResponse OpenCashDrawer(FiscalGalvotoPacket request)
         {
             Log.Info("OpenCashDrawer()");
-            request.Args = (IGalvotoPacket) new OpenCashDrawerArgs();
+            request.Args = new OpenCashDrawerArgs();
             return this.WaitAndExecuteOperation<FiscalGalvotoPacket, DefaultGalvotoResponse>(request);
         }
 
         
         public DefaultGalvotoResponse DisplayText(FiscalGalvotoPacket request, int linesFlag, string text)
         {
-            Log.InfoFormat("DisplayText() linesFlag={0}, text={1}", (object) linesFlag, (object) text);
-            request.Args = (IGalvotoPacket) new DisplayTextArgs()
+            Log.InfoFormat("DisplayText() linesFlag={0}, text={1}", linesFlag, text);
+            request.Args = new DisplayTextArgs()
             {
                 LinesFlag = linesFlag,
                 Text = text
@@ -290,7 +290,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public ModelInfoResponse GetModelInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetModelInfo()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 0
             };
@@ -301,7 +301,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public LibraryInfoResponse GetLibraryInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetModel()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 1
             };
@@ -312,7 +312,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public FirmwareInfoResponse GetFirmwareInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetFirmwareInfo()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 2
             };
@@ -323,7 +323,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public TaxesInfoResponse GetTaxes(FiscalGalvotoPacket request)
         {
             Log.Info("GetTaxes()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 3
             };
@@ -334,7 +334,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public PaymentsInfoResponse GetPaymentsInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetPaymentsInfo()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 4
             };
@@ -345,7 +345,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public SessionInfoResponse GetSessionInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetSessionInfo()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 5
             };
@@ -356,7 +356,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public StatusInfoResponse GetStatusInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetStatusInfo()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 6
             };
@@ -367,7 +367,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public SumInfoResponse GetSumInfo(FiscalGalvotoPacket request)
         {
             Log.Info("GetSumInfo()");
-            request.Args = (IGalvotoPacket) new ConfigArgs()
+            request.Args = new ConfigArgs()
             {
                 RegisterNumber = 7
             };
@@ -413,32 +413,32 @@ namespace Brarovo.Front.Api.Galvoto.Device
         public string DirectIo(FiscalGalvotoPacket request, int command, string args, string data)
         {
             Dictionary<string, string> dictionary = GalvotoSerializer.ToDictionary<string, string>(GalvotoSerializer.Deserialize<string, string>(args));
-            Log.InfoFormat("dict.size={0}", (object) dictionary.Count);
-            dictionary.ForEach<KeyValuePair<string, string>>((Action<KeyValuePair<string, string>>) (item => Log.InfoFormat("key={0}, value={1}", (object) item.Key, (object) item.Value)));
+            Log.InfoFormat("dict.size={0}", dictionary.Count);
+            dictionary.ForEach(item => Log.InfoFormat("key={0}, value={1}", item.Key, item.Value));
             switch (command)
             {
-                case 1:
-                    string text1;
-                    if (!dictionary.TryGetValue("userEntry", out text1))
+                case CmdQueryGuests:
+                    string userEntry;
+                    if (!dictionary.TryGetValue(ArgUserEntry, out userEntry))
                         throw new ArgumentException("args");
-                    string text2;
-                    if (!dictionary.TryGetValue("roomPaymentId", out text2) || !int.TryParse(text2, out this.RoomPaymentId))
+                    string roomPaymentId;
+                    if (!dictionary.TryGetValue(ArgRoomPaymentId, out roomPaymentId) || !int.TryParse(roomPaymentId, out this.RoomPaymentId))
                         throw new ArgumentException("args");
-                    KeyValueList<string, string> keyValueList = this.QueryGuests(request, this.RoomPaymentId, text1);
-                    return keyValueList == null ? (string) null : GalvotoSerializer.Serialize<string, string>(keyValueList);
-                case 2:
-                    string text3;
-                    if (!dictionary.TryGetValue("userEntry", out this.UserEntry) || !dictionary.TryGetValue("guestId", out text3) || (!dictionary.TryGetValue("guestName", out this.GuestName) || !int.TryParse(text3, out this.GuestNumber)))
+                    KeyValueList<string, string> guests = this.QueryGuests(request, this.RoomPaymentId, userEntry);
+                    return guests == null ? null : GalvotoSerializer.Serialize<string, string>(guests);
+                case CmdSetPaymentParams:
+                    string guestId;
+                    if (!dictionary.TryGetValue(ArgUserEntry, out this.UserEntry) || !dictionary.TryGetValue(ArgGuestId, out guestId) || (!dictionary.TryGetValue(ArgGuestName, out this.GuestName) || !int.TryParse(guestId, out this.GuestNumber)))
                         throw new ArgumentException("args");
                     return string.Empty;
-                case 3:
+                case CmdClearPaymentParams:
                     this.UserEntry = string.Empty;
                     return string.Empty;
-                case 4:
-                    KeyValueList<string, string> keyValueList1 = new KeyValueList<string, string>();
+                case CmdGetZReportInfo:
+                    KeyValueList<string, string> zReportInfo = new KeyValueList<string, string>();
                     if (this.needToConfirmZReport)
-                        keyValueList1.Add("message", "Confirm operation");
-                    return GalvotoSerializer.Serialize<string, string>(keyValueList1);
+                        zReportInfo.Add(ArgMessage, "Confirm operation");
+                    return GalvotoSerializer.Serialize<string, string>(zReportInfo);
                 default:
                     throw new ArgumentException("command");
             }
@@ -447,27 +447,27 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public KeyValueList<string, string> QueryGuests(FiscalGalvotoPacket request, int roomPaymentId, string userEntry)
         {
-            request.Args = (IGalvotoPacket) new SelectGuestArgs()
+            request.Args = new SelectGuestArgs()
             {
                 PosPaymentId = roomPaymentId
             };
-            request.UserEntry = (IGalvotoPacket) new SelectGuestUserEntry()
+            request.UserEntry = new SelectGuestUserEntry()
             {
                 UserEntry = userEntry
             };
-            SelectGuestResponse galvotoPacket = this.WaitAndExecuteOperation<FiscalGalvotoPacket, SelectGuestResponse>(request, new TimeSpan?(GalvotoOperationTimeout));
-            if (galvotoPacket == null)
-                return (KeyValueList<string, string>) null;
-            if (galvotoPacket.ResultCode != 0)
+            SelectGuestResponse response = this.WaitAndExecuteOperation<FiscalGalvotoPacket, SelectGuestResponse>(request, GalvotoOperationTimeout);
+            if (response == null)
+                return null;
+            if (response.ResultCode != 0)
             {
-                this.HandleOperationResult((IGalvotoPacket) galvotoPacket);
-                return (KeyValueList<string, string>) null;
+                this.HandleOperationResult(response);
+                return null;
             }
-            KeyValueList<string, string> keyValueList = new KeyValueList<string, string>();
-            List<GuestInfo> guests = galvotoPacket.Guests;
+            KeyValueList<string, string> result = new KeyValueList<string, string>();
+            List<GuestInfo> guests = response.Guests;
             if (guests != null)
-                EnumerableExtensions.ForEach<GuestInfo>(guests, (Action<GuestInfo, int>) ((guest, index) => keyValueList.Add((index + 1).ToString((IFormatProvider) CultureInfo.InvariantCulture), guest.Name)));
-            return keyValueList;
+                guests.ForEach((guest, index) => result.Add((index + 1).ToString(CultureInfo.InvariantCulture), guest.Name));
+            return result;
         }
 
         
@@ -513,7 +513,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
             this.DriverResultCode = (int) code;
             this.ResultMessage = message;
             if (code != GalvotoDriverError.NoError)
-                Log.ErrorFormat("Driver error: {0}({1})", (object) code, (object) message);
+                Log.ErrorFormat("Driver error: {0}({1})", code, message);
             if (code != GalvotoDriverError.ConnectionError || !this.Connected)
                 return;
             Log.ErrorFormat("Need to reconnect...");
@@ -530,7 +530,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
                 this.ResultMessage = string.Empty;
             }
             else
-                this.HandleOperationResponse((int) operationResponse.ResultCode, operationResponse.ResultDescription);
+                this.HandleOperationResponse(operationResponse.ResultCode, operationResponse.ResultDescription);
         }
 
         private void HandleOperationResponse(int operationResultCode, string operationResultDescription)
@@ -543,8 +543,8 @@ namespace Brarovo.Front.Api.Galvoto.Device
             }
             else
             {
-                this.ResultMessage = string.Format(GalvotoLocalResources.DeviceOperationError, (object) operationResultCode, (object) operationResultDescription);
-                Log.ErrorFormat("Operation failed: {0}({1})", (object) operationResultCode, (object) operationResultDescription);
+                this.ResultMessage = string.Format(GalvotoLocalResources.DeviceOperationError, operationResultCode, operationResultDescription);
+                Log.ErrorFormat("Operation failed: {0}({1})", operationResultCode, operationResultDescription);
             }
         }
 
@@ -555,7 +555,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
             string requestAsString;
             try
             {
-                requestAsString = GalvotoSerializer.Serialize((object)request);
+                requestAsString = GalvotoSerializer.Serialize(request);
             }
             catch (DeviceException e)
             {
@@ -623,15 +623,14 @@ namespace Brarovo.Front.Api.Galvoto.Device
                 string requestAsString;
                 try
                 {
-                    requestAsString = GalvotoSerializer.Serialize((object)request);
+                    requestAsString = GalvotoSerializer.Serialize(request);
                 }
                 catch (DeviceException e)
                 {
                     HandleDriverResult(e);
                     return default(TResult);
                 }
-                var result = ExecuteOperation<TResult>(requestAsString, operationTimeout);
-                return result;
+                return ExecuteOperation<TResult>(requestAsString, operationTimeout);
             }
         }
 
@@ -639,8 +638,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         {
             try
             {
-                var str = StringToUserFriendly(request);
-                Log.InfoFormat("Sending data: {0}", (object)str);
+                Log.InfoFormat("Sending data: {0}", StringToUserFriendly(request));
                 var bytes = encoding.GetBytes(request);
                 if (networkStream.CanRead)
                 {
@@ -650,10 +648,10 @@ namespace Brarovo.Front.Api.Galvoto.Device
                     while (networkStream.DataAvailable)
                         count += networkStream.Read(buf, 0, buf.Length);
                     if (count > 0)
-                        Log.WarnFormat("Warning: {0} bytes in receive buffer discarded", (object)count);
+                        Log.WarnFormat("Warning: {0} bytes in receive buffer discarded", count);
                 }
                 networkStream.Write(bytes, 0, bytes.Length);
-                Log.InfoFormat("Bytes sent: {0}", (object)bytes.Length);
+                Log.InfoFormat("Bytes sent: {0}", bytes.Length);
             }
             catch (Exception ex)
             {
@@ -665,7 +663,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
                 }
                 if (ExceptionHelper.IsNetworkException(ex))
                 {
-                    Log.ErrorFormat("Failed to write request: {0}", (object)ex.Message);
+                    Log.ErrorFormat("Failed to write request: {0}", ex.Message);
                     HandleDriverResult(GalvotoDriverError.ConnectionError, string.Format(GalvotoLocalResources.PortWriteError, ex.Message));
                     return false;
                 }
@@ -687,11 +685,11 @@ namespace Brarovo.Front.Api.Galvoto.Device
                     var chLength = networkStream.Read(buf, 0, buf.Length);
                     if (chLength > 0)
                         stringBuilder.Append(encoding.GetChars(buf, 0, chLength));
-                    Log.InfoFormat("read {0} bytes", (object)chLength);
+                    Log.InfoFormat("read {0} bytes", chLength);
                 }
                 while (networkStream.DataAvailable);
                 str = stringBuilder.ToString();
-                Log.InfoFormat("Received {0} bytes: {1}", (object)str.Length, (object)StringToUserFriendly(str));
+                Log.InfoFormat("Received {0} bytes: {1}", str.Length, StringToUserFriendly(str));
                 if (str.Length == 0)
                 {
                     HandleDriverResult(GalvotoDriverError.ConnectionError, GalvotoLocalResources.PortConnectError);
@@ -709,7 +707,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
                 }
                 if (ExceptionHelper.IsNetworkException(ex))
                 {
-                    Log.ErrorFormat("Port read error: {0}", (object)ex.Message);
+                    Log.ErrorFormat("Port read error: {0}", ex.Message);
                     HandleDriverResult(GalvotoDriverError.ConnectionError, string.Format(GalvotoLocalResources.PortReadError, ex.Message));
                     response = string.Empty;
                     return false;
@@ -780,7 +778,7 @@ namespace Brarovo.Front.Api.Galvoto.Device
         
         public static GalvotoDriverError DriverError(this DeviceException ex)
         {
-            return Enum.IsDefined(typeof (GalvotoDriverError), (object) ex.InternalErrorCode) ? (GalvotoDriverError) ex.InternalErrorCode : GalvotoDriverError.UnknownErrorCode;
+            return Enum.IsDefined(typeof (GalvotoDriverError), ex.InternalErrorCode) ? (GalvotoDriverError) ex.InternalErrorCode : GalvotoDriverError.UnknownErrorCode;
         }
     }
 }
