@@ -205,7 +205,7 @@ namespace Brarovo.Front.Api.Galvoto
 			LineWidth = 42;
 			AdditionalTextInHeader = string.Empty;
 			AdditionalTextInFooter = GalvotoLocalResources.DefaultAdditionalText;
-			OperationTimeoutInMs = 30000;
+			OperationTimeoutInMs = Device.GalvotoDriver.DefaultOperationTimeoutInMs;
 			FiscalPageType = (int) FiscalPageTypes.TwoPages;
 			PrintXReport = false;
 			PrintZReport = false;
@@ -415,7 +415,7 @@ namespace Brarovo.Front.Api.Galvoto
 			// non-taxable entry with an empty Guid and Index 0 is therefore added on each run.
 			if (!taxCategories.Any(IsNoTaxable))
 			{
-				var noVat = new TaxInfo(Guid.Empty, GalvotoLocalResources.NoTaxableVatRate, 0, (decimal)0.0, false, "I");
+				var noVat = new TaxInfo(Guid.Empty, GalvotoLocalResources.NoTaxableVatRate, 0, 0M, false, "I");
 				taxCategories.Add(noVat);
 			}
 
@@ -433,7 +433,7 @@ namespace Brarovo.Front.Api.Galvoto
 		private bool IsNoTaxable(TaxInfo taxInfo)
 		{
 			// Decimal equality ignores scale, so a rate stored as 0.00 also matches.
-			return !taxInfo.IsTaxable && taxInfo.TaxRate == (decimal) 0.0;
+			return !taxInfo.IsTaxable && taxInfo.TaxRate == 0M;
 		}
 
 		/// <summary>

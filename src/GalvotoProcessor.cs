@@ -1220,7 +1220,7 @@ namespace Brarovo.Front.Api.Galvoto
             var surchargeSumsDistributed = GalvotoMathUtils.DistributeUniformlyRound2(changeDistributed, surchargeSum);
             var departmentsSumsDistributed = GalvotoMathUtils.DistributeUniformlyRound2(changeDistributed, departmentsSums.Sum());
 
-            var changeSum2 = 0.0M;
+            var priorPaymentSum = 0.0M;
             for (var iPayment = 0; iPayment < paymentsInfo.Count; iPayment++)
             {
                 var paymentInfo = paymentsInfo[iPayment];
@@ -1279,7 +1279,7 @@ namespace Brarovo.Front.Api.Galvoto
                 };
 
                 testPaymentData.PaymentSum = chequeTask.IsRefund ? -paymentInfo.PaymentSum : paymentInfo.PaymentSum;
-                testPaymentData.PriorPaymentSum = changeSum2;
+                testPaymentData.PriorPaymentSum = priorPaymentSum;
                 testPaymentData.DepartmentsSum =
                     GalvotoMathUtils.DistributeUniformlyRound2(departmentsSums, paymentDepartmentsSumRounded2)
                                 .Select(sum => chequeTask.IsRefund ? -sum : sum).ToList();
@@ -1311,7 +1311,7 @@ namespace Brarovo.Front.Api.Galvoto
 
                 driver.TestPayment(testPaymentPacket);
 
-                changeSum2 += testPaymentData.PaymentSum;
+                priorPaymentSum += testPaymentData.PaymentSum;
 
                 CheckLastError(msg => { throw new DeviceException(msg); });
             }
@@ -1584,12 +1584,12 @@ namespace Brarovo.Front.Api.Galvoto
                 var discountPercent = GalvotoMathUtils.Round2(chequeTask.IncreasePercent) - GalvotoMathUtils.Round2(chequeTask.DiscountPercent);
                 if (discountSum != 0M)
                 {
-                    var cheque = CreateDiscountItem(
+                    var chequeDiscountSurcharge = CreateDiscountItem(
                         isRefund: chequeTask.IsRefund,
                         increasePercent: discountPercent,
                         increaseSum: discountSum,
                         taxMask: taxesMask);
-                    fiscalItems.Add(cheque);
+                    fiscalItems.Add(chequeDiscountSurcharge);
                     var subTotal2 = new SubtotalData();
                     fiscalItems.Add(subTotal2);
                 }
@@ -1604,7 +1604,7 @@ namespace Brarovo.Front.Api.Galvoto
                 foreach (var pair in taxChequeSumOrDistributed)
                 {
                     var taxInfo = pair.Key;
-                    var taxChequeSum2 = GalvotoMathUtils.Round2(
+                    var taxSum = GalvotoMathUtils.Round2(
                         GalvotoMathUtils.GetSumNds(GalvotoMathUtils.Round2(pair.Value), pair.Key.TaxRate));
 
                     var taxData = new TaxData
@@ -1615,7 +1615,7 @@ namespace Brarovo.Front.Api.Galvoto
                         TaxId = taxInfo.Index + 1,
                         TaxName = taxInfo.BraratroName,
                         TaxRate = GalvotoMathUtils.Round2(taxInfo.TaxRate),
-                        TaxSum = chequeTask.IsRefund ? -taxChequeSum2 : taxChequeSum2,
+                        TaxSum = chequeTask.IsRefund ? -taxSum : taxSum,
                         TaxType = taxInfo.TaxType
                     };
 
@@ -1800,15 +1800,12 @@ namespace Brarovo.Front.Api.Galvoto
             request.Args = checkArgs;
             request.Data = pagesData;
 
-            var requestPacket = request;
-            var saleOrder = order;
-            
             var needSaveRequest =
                 isFirstCopy &&
                 !chequeTask.IsRefund &&
                 chequeTask.PrepaymentIds?.Count == 0;
 
-            SaveFiscalRequestIfRequired(requestPacket, saleOrder, needSaveRequest);
+            SaveFiscalRequestIfRequired(request, order, needSaveRequest);
 
             driver.Check(request);
         }
@@ -2000,13 +1997,13 @@ namespace Brarovo.Front.Api.Galvoto
 
         private static XElement FormatLineToXElement(string format, PmsData pmsData)
         {
-            var previousComputationResult = format
+            var lines = format
                                 .Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)
                                 .Select(FormatWhiteSpace)
                                 .Select(line => FormatLine(line, pmsData))
                                 .Select(line => new XElement(TextFontTag, line));
             
-            return new XElement("left", previousComputationResult);
+            return new XElement("left", lines);
         }
 
         private static string FormatWhiteSpace(string line)
