@@ -10,8 +10,8 @@ using Xunit;
 
 namespace Galvoto.Tests
 {
-	/// <summary>One test a job, run through FrontHost as a cashier types it.</summary>
-	public class JobTests
+	/// <summary>The plug-in run through FrontHost as a cashier types each command.</summary>
+	public class FrontHostTests
 	{
 		private static readonly Guid Order1 = new Guid("4d000000-0000-0000-0000-000000000001");
 
